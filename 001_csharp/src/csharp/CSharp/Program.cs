@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -18,7 +19,7 @@ namespace CSharp
         static void Main(string[] args)
         {
             Program p = new Program();
-            Assembly assembly = Assembly.LoadFile(@"C:\temp\disassembly\SampleProvider\bin\Debug\SampleProvider.dll");
+            Assembly assembly = Assembly.LoadFile(Path.GetFullPath(args[0]));
             Module[] modules = assembly.GetModules();
             foreach (Module module in modules)
             {

@@ -1,0 +1,11 @@
+using System;
+
+namespace CSharpImpl
+{
+    public class Driver : MarshalByRefObject
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}
