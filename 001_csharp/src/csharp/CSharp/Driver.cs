@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.Remoting;
+using System.Threading;
 
 using System.Collections.Generic;
 
@@ -61,6 +62,13 @@ namespace CSharp
         }
 
         ~Driver()
+        {
+            // Mono throws or deadlocks when the finalizer thread unloads a domain: a pool thread does it
+            if (!Environment.HasShutdownStarted)
+                ThreadPool.QueueUserWorkItem(state => this.Unload());
+        }
+
+        void Unload()
         {
             try
             {

@@ -19,7 +19,7 @@ namespace CSharpClient
         {
             ArrayList l1 = new ArrayList();
             ArrayList l2 = new ArrayList();
-            FileStream file = new FileStream(@"r:\bugs\dotnet_issue_20101109\Authentication.ADSI.scope", FileMode.Open);
+            FileStream file = new FileStream(args[0], FileMode.Open);
             StreamReader reader = new StreamReader(file, Encoding.GetEncoding(932));
             String line;
             while ((line = reader.ReadLine()) != null)
