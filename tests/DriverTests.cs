@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -251,7 +252,8 @@ namespace Tests
             Assert.Equal(expected.GetILAsByteArray(), bytecode);
             Assert.Equal(expected.MaxStackSize, this.driver.MethodGetMaxStackHeight(error));
             Assert.Equal(expected.LocalVariables.Count, this.driver.MethodGetMaxLocals(error));
-            Assert.Equal("System/Exception", this.driver.ClassGetName(this.driver.MethodGetLocalVariableType(error, 0)));
+            int exceptionLocal = expected.LocalVariables.First(local => local.LocalType == typeof(Exception)).LocalIndex;
+            Assert.Equal("System/Exception", this.driver.ClassGetName(this.driver.MethodGetLocalVariableType(error, exceptionLocal)));
             Assert.Equal(12, this.driver.MethodGetHeaderSize(error));
             Assert.Equal(1, this.driver.MethodGetHeaderSize(this.Method(this.globalAsax, "Application_End")));
 

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using CSharp;
 using Xunit;
 
 namespace Tests
@@ -19,6 +21,50 @@ namespace Tests
             Assert.Contains("IL_0003: [Void F()] ldc.i4.7", body);
             Assert.Contains("] add", body);
             Assert.Contains("] ldfld\tSystem.String s", body);
+        }
+
+        [Fact]
+        public void TheListingResolvesFieldsInTheirGenericContextAndListsConstructors()
+        {
+            Assert.Contains("] ldfld\tT value", new ILReader(typeof(Box<>).GetMethod("Get")).ToString());
+
+            string constructor = new ILReader(typeof(Box<>).GetConstructors()[0]).ToString();
+            Assert.StartsWith(".method public hidebysig instance Void .ctor(T value)", constructor);
+            Assert.Contains("] stfld\tT value", constructor);
+        }
+
+        [Fact]
+        public void ShortConstantsAreSignedAndEachEnumerationStartsAtTheFirstInstruction()
+        {
+            ILReader reader = new ILReader(typeof(Box<>).GetMethod("Minus"));
+            foreach (ILInstruction instruction in reader)
+            {
+                break;
+            }
+
+            ILInstruction constant = reader.First(instruction => instruction.Opcode.Name == "ldc.i4.s");
+            Assert.Equal(-3, Convert.ToInt32(constant.GetType().GetProperty("Operand").GetValue(constant)));
+            Assert.Equal(0, reader.First().Offset);
+        }
+
+        class Box<T>
+        {
+            private T value;
+
+            public Box(T value)
+            {
+                this.value = value;
+            }
+
+            public T Get()
+            {
+                return this.value;
+            }
+
+            public int Minus()
+            {
+                return -3 + this.value.GetHashCode();
+            }
         }
     }
 }

@@ -53,6 +53,9 @@ namespace ASP {
         private void Application_EndRequest(object sender, System.EventArgs E) {
         }
         private void Application_Error(object sender, System.EventArgs E) {
+            if (Context.Session == null) {
+                return;
+            }
             try {
                 System.Exception error = Server.GetLastError();
                 string innerEx = error.InnerException.ToString();

@@ -51,7 +51,7 @@ namespace CSharp
             sb.Append(enclosingMethod.IsPrivate ? "private " : "public ");
             sb.Append(enclosingMethod.IsHideBySig ? "hidebysig " : "");
             sb.Append(enclosingMethod.IsStatic ? "static " : "instance ");
-            sb.Append(((MethodInfo)enclosingMethod).ReturnType.Name);
+            sb.Append((enclosingMethod is MethodInfo ? ((MethodInfo)enclosingMethod).ReturnType : typeof(void)).Name);
             sb.Append(' ');
             sb.Append(enclosingMethod.Name);
             sb.Append('(');
@@ -106,6 +106,7 @@ namespace CSharp
 
         public IEnumerator<ILInstruction> GetEnumerator()
         {
+            this.position = 0;
             while (this.position < this.byteArray.Length)
             {
                 yield return this.Next();
@@ -147,7 +148,7 @@ namespace CSharp
                     int brTarget = this.ReadInt32();
                     return new InlineBrTargetInstruction(this.enclosingMethod, code, initialPos, brTarget);
                 case OperandType.ShortInlineI:
-                    byte operandByte = this.ReadByte();
+                    sbyte operandByte = this.ReadSByte();
                     return new ShortInlineIInstruction(this.enclosingMethod, code, initialPos, operandByte);
                 case OperandType.InlineI:
                     int operandInt = this.ReadInt32();

@@ -14,7 +14,9 @@ namespace CSharp
             : base(enclosingMethod, opcode, offset)
         {
             this.fieldToken = fieldToken;
-            this.field = enclosingMethod.Module.ResolveField(fieldToken);
+            this.field = enclosingMethod.Module.ResolveField(fieldToken,
+                enclosingMethod.DeclaringType?.GetGenericArguments(),
+                enclosingMethod.IsGenericMethod ? enclosingMethod.GetGenericArguments() : null);
         }
 
         public override string ToString()

@@ -5,15 +5,15 @@ namespace CSharp
 {
     class ShortInlineIInstruction : ILInstruction
     {
-        private readonly byte operand;
+        private readonly sbyte operand;
 
-        public ShortInlineIInstruction(MethodBase enclosingMethod, OpCode opcode, int offset, byte operand)
+        public ShortInlineIInstruction(MethodBase enclosingMethod, OpCode opcode, int offset, sbyte operand)
             : base(enclosingMethod, opcode, offset)
         {
             this.operand = operand;
         }
 
-        public byte Operand
+        public sbyte Operand
         {
             get { return operand; }
         }

@@ -133,13 +133,19 @@ namespace CSharpClient
             Assembly ast6 = Assembly.LoadFrom(@"R:\Apps.Net\Altoro\AltoroProj\bin\Altoro.dll");
             
             FileStream[] files = ast6.GetFiles();
+            foreach (FileStream f in files)
+            {
+                f.Close();
+            }
 
             string[] names = ast6.GetManifestResourceNames();
             foreach (string name in names)
             {
-                Stream s = ast6.GetManifestResourceStream(name);
-                ManifestResourceInfo inf = ast6.GetManifestResourceInfo(name);
-                Console.WriteLine(inf);
+                using (Stream s = ast6.GetManifestResourceStream(name))
+                {
+                    ManifestResourceInfo inf = ast6.GetManifestResourceInfo(name);
+                    Console.WriteLine(inf);
+                }
             }
 
             foreach (Module mod in ast6.GetModules())
@@ -206,8 +212,11 @@ namespace CSharpClient
             foreach (int v in bar)
             {
                 Console.WriteLine(Driver.GetDriver().ClassGetName(v));
-                CSharp.ExceptionEntry[] handlers = Driver.GetDriver().MethodGetHandlers(v);
-                Console.WriteLine(handlers);
+                foreach (int m in Driver.GetDriver().ClassGetDeclaredInstanceMethods(v).Concat(Driver.GetDriver().ClassGetDeclaredStaticMethods(v)))
+                {
+                    CSharp.ExceptionEntry[] handlers = Driver.GetDriver().MethodGetHandlers(m);
+                    Console.WriteLine(handlers);
+                }
             }
 
             int baz = Driver.GetDriver().FindClass(image8, "MyProject", @"Altoro/My");
