@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Starts the site as the README does (002_part/serve) on free loopback ports, and stops it by its id.
+    // Starts the site as the README does (web/serve) on free loopback ports, and stops it by its id.
     public class WebTests : IDisposable
     {
         private readonly StringBuilder log = new StringBuilder();
@@ -19,7 +19,7 @@ namespace Tests
 
         public WebTests()
         {
-            string serve = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_part/serve"));
+            string serve = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../web/serve"));
             ProcessStartInfo info = new ProcessStartInfo("bash", "\"" + serve + "\"");
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
