@@ -29,7 +29,7 @@ namespace CSharp
         const bool ALLOW_CLEAR_CACHES = true;
         const int PROFILES_DUMP_THRESHOLD = 1000;
 
-        readonly object delegte;
+        readonly object delegateObject;
         readonly AppDomain domain;
 
         private static Driver driver = null;
@@ -50,12 +50,12 @@ namespace CSharp
                 if (asm.FullName.StartsWith(shortName))
                 {
                     ObjectHandle handle = domain.CreateInstance(asm.FullName, shortName + ".Driver");
-                    this.delegte = handle.Unwrap();
+                    this.delegateObject = handle.Unwrap();
                     break;
                 }
 
             this.delegateMethods = new Dictionary<string, MethodInfo>();
-            foreach (MethodInfo method in this.delegte.GetType().GetMethods())
+            foreach (MethodInfo method in this.delegateObject.GetType().GetMethods())
             {
                 this.delegateMethods.Add(method.Name, method);
             }
@@ -94,12 +94,12 @@ namespace CSharp
 
         void ConditionalClearCaches()
         {
-            int memory_size = (int)(1 + (GC.GetTotalMemory(false) >> 20));
-            if (memory_size > SOFT_MAX_MEMORY_BUDGET)
+            int memorySize = (int)(1 + (GC.GetTotalMemory(false) >> 20));
+            if (memorySize > SOFT_MAX_MEMORY_BUDGET)
             {
-                if (memory_size > HARD_MAX_MEMORY_BUDGET || this.cacheClearCounter % CACHE_CLEAR_CYCLE == 0)
+                if (memorySize > HARD_MAX_MEMORY_BUDGET || this.cacheClearCounter % CACHE_CLEAR_CYCLE == 0)
                 {
-                    this.delegateMethods["ClearCaches"].Invoke(this.delegte, null);
+                    this.delegateMethods["ClearCaches"].Invoke(this.delegateObject, null);
                     this.cacheClearCounter = 1;
                 }
                 else
@@ -110,13 +110,13 @@ namespace CSharp
         void PerformVoidDelegation(string mname, params object[] args)
         {
             this.ConditionalClearCaches();
-            this.delegateMethods[mname].Invoke(this.delegte, args);
+            this.delegateMethods[mname].Invoke(this.delegateObject, args);
         }
 
         T PerformDelegation<T>(string mname, params object[] args)
         {
             this.ConditionalClearCaches();
-            return (T)this.delegateMethods[mname].Invoke(this.delegte, args);
+            return (T)this.delegateMethods[mname].Invoke(this.delegateObject, args);
         }
 
         public void AddSourceMappings(int asmIndex, IDictionary<string, List<string>> mappings)

@@ -55,11 +55,11 @@ namespace CSharp
             sb.Append(' ');
             sb.Append(enclosingMethod.Name);
             sb.Append('(');
-            ParameterInfo[] paramters = enclosingMethod.GetParameters();
-            for (int i = 0; i < paramters.Length; i++)
+            ParameterInfo[] parameters = enclosingMethod.GetParameters();
+            for (int i = 0; i < parameters.Length; i++)
             {
-                sb.Append(paramters[i]);
-                if (i < paramters.Length - 1)
+                sb.Append(parameters[i]);
+                if (i < parameters.Length - 1)
                 {
                     sb.Append(',');
                 }
