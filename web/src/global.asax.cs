@@ -4,7 +4,7 @@ namespace ASP {
         private static bool __initialized;
         private void Application_Start(object sender, System.EventArgs E) {
             Application.Lock();
-            Application["Visitors"] = System.Convert.ToInt32("10342");
+            Application["Visitors"] = 10342;
             Application.UnLock();
         }
         private void Application_End(object sender, System.EventArgs E) {

@@ -18,7 +18,6 @@ namespace CSharp
 
         static void Main(string[] args)
         {
-            Program p = new Program();
             Assembly assembly = Assembly.LoadFile(Path.GetFullPath(args[0]));
             Module[] modules = assembly.GetModules();
             foreach (Module module in modules)
