@@ -114,9 +114,9 @@ namespace CSharpClient
 
             Assembly assembly5 = Assembly.LoadFrom(@"R:\Apps.Net\Altoro\AltoroProj\bin\App_Web_ioo_afcg.dll");
             Type t3 = assembly5.GetType("Altoro.Subscribe");
-            MethodInfo foo = t3.GetMethod("Page_Load", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo pageLoad = t3.GetMethod("Page_Load", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            ILReader r= new ILReader(foo);
+            ILReader r= new ILReader(pageLoad);
             string text = r.ToString();
             Console.WriteLine(text);
 
@@ -208,8 +208,8 @@ namespace CSharpClient
             {
                 Driver.GetDriver().FindClass(image8, "User", @"Microsoft.VisualBasic.ApplicationServices");
             }
-             int[] bar = Driver.GetDriver().ImageAllClasses(image8);
-            foreach (int v in bar)
+             int[] altoroClasses = Driver.GetDriver().ImageAllClasses(image8);
+            foreach (int v in altoroClasses)
             {
                 Console.WriteLine(Driver.GetDriver().ClassGetName(v));
                 foreach (int m in Driver.GetDriver().ClassGetDeclaredInstanceMethods(v).Concat(Driver.GetDriver().ClassGetDeclaredStaticMethods(v)))
@@ -219,16 +219,16 @@ namespace CSharpClient
                 }
             }
 
-            int baz = Driver.GetDriver().FindClass(image8, "MyProject", @"Altoro/My");
-            int[] mi = Driver.GetDriver().ClassGetDeclaredInstanceMethods(baz);
-            foreach (int m in mi)
+            int myProject = Driver.GetDriver().FindClass(image8, "MyProject", @"Altoro/My");
+            int[] myProjectInstanceMethods = Driver.GetDriver().ClassGetDeclaredInstanceMethods(myProject);
+            foreach (int m in myProjectInstanceMethods)
             {
                 Console.WriteLine(Driver.GetDriver().MethodGetName(m));
             }
             
 
-            int[] roo = Driver.GetDriver().ClassGetDeclaredStaticMethods(baz);
-            foreach (int m in roo)
+            int[] myProjectStaticMethods = Driver.GetDriver().ClassGetDeclaredStaticMethods(myProject);
+            foreach (int m in myProjectStaticMethods)
             {
                 Console.WriteLine(Driver.GetDriver().MethodGetName(m));
             }
@@ -246,15 +246,15 @@ namespace CSharpClient
             int image15 = Driver.GetDriver().FindImage(@"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727\System.dll");
             int c15 = Driver.GetDriver().FindClass(image15, "Component", @"System/ComponentModel");
 
-            int[] bar2 = Driver.GetDriver().ImageAllClasses(image14);
-            foreach (int v in bar2)
+            int[] demoAppClasses = Driver.GetDriver().ImageAllClasses(image14);
+            foreach (int v in demoAppClasses)
             {
                 Console.WriteLine(Driver.GetDriver().ClassGetName(v));
             }
 
             c10 = Driver.GetDriver().FindClass(image4, "Int32", null);
-            int[] bar3 = Driver.GetDriver().ImageAllClasses(image4);
-            foreach (int v in bar3)
+            int[] mscorlibClasses = Driver.GetDriver().ImageAllClasses(image4);
+            foreach (int v in mscorlibClasses)
             {
                 {
 
@@ -327,7 +327,7 @@ namespace CSharpClient
                 }
             }
 
-            foreach (int i in bar3)
+            foreach (int i in mscorlibClasses)
             {
                 if (i != -1)
                 {
@@ -389,9 +389,7 @@ namespace CSharpClient
 
         static Assembly CurrentDomain_ReflectionOnlyAssemblyResolve(object sender, ResolveEventArgs args)
         {
-            Assembly loadedAssembly =
-                Assembly.ReflectionOnlyLoad(args.Name);
-            return loadedAssembly;
+            return Assembly.ReflectionOnlyLoad(args.Name);
         }
 
         static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
